@@ -1,0 +1,10 @@
+using System.Runtime.InteropServices;
+
+namespace ImageCreator
+{
+    public class DESWrapper
+    {
+        [DllImport("DESLib.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void Des_Go(byte[] buf, byte[] inBuf, int dateLen, byte[] key, int kenLen, int type);
+    }
+}
