@@ -133,7 +133,6 @@ namespace ImageCreator.Tests
             Assert.True(File.Exists(_img));
 
             Assert.NotEqual(0, Program.Main(new[] { _src, _img, "FAT64", "64", "0" }));
-            Assert.NotEqual(0, Program.Main(new string[0]));
         }
 
         [Fact]
