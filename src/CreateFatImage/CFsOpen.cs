@@ -19,14 +19,14 @@ namespace ImageCreator
             _file = file;
         }
 
-        public int open()
+        public int open(bool readOnly = false)
         {
-            _fhdl = CFsWrapper.CFsOpen(_file, 0x8102, 0x1d8);
+            _fhdl = CFsWrapper.CFsOpen(_file, readOnly ? 0x8000 : 0x8102, 0x1d8);
             if (_fhdl == -1)
             {
                 return -1;
             }
-            _fp = CFsWrapper.CFsfdopen(_fhdl, "rb+");
+            _fp = CFsWrapper.CFsfdopen(_fhdl, readOnly ? "rb" : "rb+");
             return _fp.ToInt32();
         }
 

@@ -242,7 +242,7 @@ namespace ImageCreator
             {
                 return Err.Mount;
             }
-            srcRootDir = srcDir;
+            srcRootDir = srcDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             Err err;
             err = import(srcDir);
             if (err != Err.Success)
@@ -266,20 +266,17 @@ namespace ImageCreator
         private Err import(string srcDir)
         {
             DirectoryInfo dirInfo = new DirectoryInfo(srcDir);
-            foreach (FileInfo file in dirInfo.GetFiles())
-            {
-                if (Err.Success != importFile(file.FullName))
-                {
-                    return Err.ImportFile;
-                }
-            }
             foreach (DirectoryInfo dir in dirInfo.GetDirectories())
             {
                 if (!FatWrapper.Mkdir(getFatPath(dir.FullName)))
                 {
                     return Err.MakeDir;
                 }
-                import(dir.FullName);
+                Err err = import(dir.FullName);
+                if (err != Err.Success)
+                {
+                    return err;
+                }
             }
             return Err.Success;
         }
@@ -301,7 +298,11 @@ namespace ImageCreator
             }
             foreach (DirectoryInfo dir in dirInfo.GetDirectories())
             {
-                importSecondTime(dir.FullName);
+                Err err = importSecondTime(dir.FullName);
+                if (err != Err.Success)
+                {
+                    return err;
+                }
             }
             return Err.Success;
         }
@@ -309,7 +310,7 @@ namespace ImageCreator
         private Err importFile(string srcFile)
         {
             CFsOpen cf = new CFsOpen(srcFile);
-            int fHdl = cf.open();
+            int fHdl = cf.open(true);
             if (fHdl == -1)
             {
                 return Err.ImportFile;
@@ -329,13 +330,14 @@ namespace ImageCreator
                 {
                     case Err.Success:
                         cf = new CFsOpen(dec.DecryptedFile);
-                        fHdl = cf.open();
+                        fHdl = cf.open(true);
                         if (fHdl == -1)
                         {
                             return Err.ImportFile;
                         }
                         break;
                     case Err.DecryptNoNeed:
+                        fHdl = cf.open(true);
                         break;
                     default:
                         return ret;
@@ -436,7 +438,7 @@ namespace ImageCreator
                 Console.WriteLine(srcDir + " Not Exist!");
                 return Err.ResNotExist;
             }
-            srcRootDir = srcDir;
+            srcRootDir = srcDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             List<string> fileList = new List<string>();
             _fileCnt = 0;
             _dirCnt = 0;

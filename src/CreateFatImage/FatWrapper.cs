@@ -100,6 +100,13 @@ namespace ImageCreator
                 put(fatHead, 8, 0x0FFFFFFF, 4);     //根目录簇的结束标记
             }
             int fatHeadLen = fatType == "FAT12" ? 3 : fatHead.Length;
+            // 簇数之后多出的FAT表项标为已用：DiscUtils按FAT表的长度分配簇，否则卷满后会把数据写到卷外
+            int usedLen = (int)(((clusters + 2) * (fatType == "FAT12" ? 12 : bits) + 7) / 8);
+            byte[] slack = new byte[fatSectors * sectorSize - usedLen];
+            for (int i = 0; i < slack.Length; i++)
+            {
+                slack[i] = 0xFF;
+            }
 
             return call(() =>
             {
@@ -126,6 +133,11 @@ namespace ImageCreator
                 }
                 write(fs, reservedSectors, fatHead, fatHeadLen);
                 write(fs, reservedSectors + fatSectors, fatHead, fatHeadLen);
+                for (int i = 0; i < 2; i++)
+                {
+                    fs.Position = (reservedSectors + i * fatSectors) * (long)sectorSize + usedLen;
+                    fs.Write(slack, 0, slack.Length);
+                }
                 fs.Flush();
             });
         }

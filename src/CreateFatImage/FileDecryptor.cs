@@ -24,7 +24,7 @@ namespace ImageCreator
                 {
                     return Err.DecryptNoNeed;
                 }
-                FileStream srcFs = new FileStream(file, FileMode.Open);
+                FileStream srcFs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 BinaryReader br = new BinaryReader(srcFs);
                 byte[] key;
                 getDecryptKey(br, out key);

@@ -80,6 +80,12 @@ namespace ImageCreator.Tests
                 Assert.True(fs.DirectoryExists("empty"));
             }
             Assert.True(File.Exists(_img + "_ImgLog.txt"));
+            Encoding latin1 = Encoding.GetEncoding(28591);
+            string raw = latin1.GetString(File.ReadAllBytes(_img));
+            Assert.True(raw.IndexOf("DEEPER     ", StringComparison.Ordinal) < raw.IndexOf(latin1.GetString(big, 0, 64), StringComparison.Ordinal));
+
+            Directory.CreateDirectory(Path.Combine(_src, @"sub/deeper/what?"));
+            Assert.Equal(Err.MakeDir, new FatImageCreator().create(_src, _img, FatType.DEFAULT, 64, 0));
         }
 
         [Fact]
@@ -95,6 +101,9 @@ namespace ImageCreator.Tests
                 Assert.Equal(8000, fs.TotalSectors);
                 Assert.Equal(data, readBack(fs, @"sub\a.txt"));
             }
+
+            addFile(@"sub/big.bin", 300000);
+            Assert.Equal(Err.ImportFile, new FatImageCreator().create(_src, _img, 200));
         }
 
         [Fact]
@@ -122,6 +131,13 @@ namespace ImageCreator.Tests
             string cmp = compare();
             Assert.Contains("dif=2", cmp);
             Assert.Contains("Res:/sub/b.txt 21", cmp);
+
+            new FatImageCreator().create(_src + Path.DirectorySeparatorChar, _img, FatType.DEFAULT, 64, 0);
+            using (FatFileSystem fs = mount(_img))
+            {
+                Assert.True(fs.FileExists(@"sub\b.txt"));
+            }
+            Assert.Contains("dif=0", compare());
         }
 
         [Fact]
