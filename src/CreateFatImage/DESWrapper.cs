@@ -5,6 +5,6 @@ namespace ImageCreator
     public class DESWrapper
     {
         [DllImport("DESLib.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-        public static extern void Des_Go(byte[] buf, byte[] inBuf, int dateLen, byte[] key, int kenLen, int type);
+        public static extern void Des_Go(byte[] buf, byte[] inBuf, int dataLen, byte[] key, int keyLen, int type);
     }
 }

@@ -92,7 +92,7 @@ namespace ImageCreator
                 {
                     dataSzKb = 2048;
                 }
-                if (dataSzKb * 2 >= fat.getSecotrLimitSize(fatType, sectorsPerCluster))
+                if (dataSzKb * 2 >= fat.getSectorLimitSize(fatType, sectorsPerCluster))
                 {
                     break;
                 }
@@ -165,7 +165,7 @@ namespace ImageCreator
                 {
                     dataSzKb = 2048;
                 }
-                if (dataSzKb * 2 >= fat.getSecotrLimitSize(fatType, sectorsPerCluster))
+                if (dataSzKb * 2 >= fat.getSectorLimitSize(fatType, sectorsPerCluster))
                 {
                     break;
                 }

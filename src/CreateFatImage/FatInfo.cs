@@ -12,7 +12,7 @@ namespace ImageCreator
         {
             private uint diskSectors;
             private Byte sectorPerCluster;
-            public uint DiskSecotrs
+            public uint DiskSectors
             {
                 get { return diskSectors; }
                 set { diskSectors = value; }
@@ -181,7 +181,7 @@ namespace ImageCreator
             DskSecsPerClstr[] fatTblSectors = dskTblFat[(int)fatType];
             for (int i = 0; i < fatTblSectors.Length; i++)
             {
-                if (fatTblSectors[i].DiskSecotrs > sectors)
+                if (fatTblSectors[i].DiskSectors > sectors)
                 {
                     return fatTblSectors[i].SectorPerCluster;
                 }
@@ -192,7 +192,7 @@ namespace ImageCreator
         /// <summary>
         /// 计算FAT支持的最大扇区数
         /// </summary>
-        public uint getSecotrLimitSize(FatType fatType, int clusterSz)
+        public uint getSectorLimitSize(FatType fatType, int clusterSz)
         {
             DskSecsPerClstr[] fatTblSectors = dskTblFat[(int)fatType];
             for (int i = 0; i < fatTblSectors.Length; i++)
@@ -201,7 +201,7 @@ namespace ImageCreator
                 {
                     if (i > 1)
                     {
-                        return fatTblSectors[i - 1].DiskSecotrs;
+                        return fatTblSectors[i - 1].DiskSectors;
                     }
                 }
             }
