@@ -178,12 +178,12 @@ namespace ImageCreator
         public int getClusterSize(int dskSzKb, FatType fatType)
         {
             int sectors = dskSzKb * 2;
-            DskSecsPerClstr[] fatTblSectors = dskTblFat[(int)fatType];
-            for (int i = 0; i < fatTblSectors.Length; i++)
+            DskSecsPerClstr[] dskTbl = dskTblFat[(int)fatType];
+            for (int i = 0; i < dskTbl.Length; i++)
             {
-                if (fatTblSectors[i].DiskSectors > sectors)
+                if (dskTbl[i].DiskSectors > sectors)
                 {
-                    return fatTblSectors[i].SectorPerCluster;
+                    return dskTbl[i].SectorPerCluster;
                 }
             }
             return 0;
@@ -194,14 +194,14 @@ namespace ImageCreator
         /// </summary>
         public uint getSectorLimitSize(FatType fatType, int clusterSz)
         {
-            DskSecsPerClstr[] fatTblSectors = dskTblFat[(int)fatType];
-            for (int i = 0; i < fatTblSectors.Length; i++)
+            DskSecsPerClstr[] dskTbl = dskTblFat[(int)fatType];
+            for (int i = 0; i < dskTbl.Length; i++)
             {
-                if (fatTblSectors[i].SectorPerCluster == clusterSz)
+                if (dskTbl[i].SectorPerCluster == clusterSz)
                 {
                     if (i > 1)
                     {
-                        return fatTblSectors[i - 1].DiskSectors;
+                        return dskTbl[i - 1].DiskSectors;
                     }
                 }
             }
