@@ -381,7 +381,7 @@ namespace ImageCreator
                 BinaryWriter bw = new BinaryWriter(fs);
                 for (int j = 0; j < imgSzKb * 128; j++)
                 {
-                    bw.Write((ulong)UInt64.MaxValue);
+                    bw.Write(UInt64.MaxValue);
                 }
                 bw.Flush();
                 bw.Close();
